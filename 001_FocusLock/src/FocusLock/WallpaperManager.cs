@@ -9,7 +9,11 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
+#if PASSWORD
+namespace FocusLockPassword
+#else
 namespace FocusLock
+#endif
 {
     /// <summary>
     /// Builds the wallpaper list from a resource DLL, a Resources folder or generated gradients,
