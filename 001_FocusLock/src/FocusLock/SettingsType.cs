@@ -109,7 +109,7 @@ namespace FocusLock
             _themeList.SelectedIndex = Array.IndexOf(MainForm.Themes, main.CurrentTheme);
             _styleList.Items.AddRange(MainForm.Styles.Select(s => (object)(s.Name + " — " + s.Description)).ToArray());
             _styleList.SelectedIndex = Array.IndexOf(MainForm.Styles, main.CurrentStyle);
-            _fontList.Items.AddRange(new InstalledFontCollection().Families.Select(f => (object)f.Name).ToArray());
+            _fontList.Items.AddRange(new InstalledFontCollection().Families.Select(f => (object)f.Name).Distinct().ToArray());
             _fontList.SelectedItem = main.FontName;
 
             _tickSound.Items.AddRange(Enum.GetValues(typeof(TimerSoundType)).Cast<object>().ToArray());
