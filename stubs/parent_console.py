@@ -1,12 +1,12 @@
 #!/usr/bin/env python3
-"""Stand-in for the parent's web console (a server this repo does not have).
+"""家长网页控制台的替身（本仓库没有这个服务器）。
 
-It serves only the pairing that FocusLock_Password.exe /pair uses:
+只提供 FocusLock_Password.exe /pair 用到的配对：
   POST /api/pair     {"code": "123456", "deviceName": "PC"} -> 200 {"deviceId": "..."}
-                     a wrong or already used code -> 403 {"error": "..."}
+                     配对码不对或已用过 -> 403 {"error": "..."}
   GET  /api/devices  -> 200 [{"deviceId": "...", "deviceName": "..."}, ...]
-One 6-digit pairing code is held: given with --code, else made up and printed at start.
-Start: python3 stubs/parent_console.py --port 8765 [--host 127.0.0.1] [--code 123456]
+持有一个 6 位配对码：用 --code 给出，不给则随机生成并在启动时打印；一个配对码只配对一台设备。
+启动：python3 stubs/parent_console.py --port 8765 [--host 127.0.0.1] [--code 123456]
 """
 import argparse
 import json
