@@ -22,7 +22,8 @@ namespace Tests
             using (var main = new MainForm(new string[0]))
             {
                 main.Show();
-                main.StartSession(1);
+                Env.Find<NumericUpDown>(main, "minutes").Value = 1;
+                Env.Click(main, "start");
                 foreach (var value in Env.ManagedValues) Assert.Equal(0, Env.ReadValue(value[0], value[1]));
                 Assert.True(File.Exists(SystemTweaks.SnapshotPath));
 
