@@ -1,6 +1,8 @@
+extern alias parent;
 using System.IO;
 using System.Linq;
 using Xunit;
+using PasswordFileStore = parent::LockYourTime.PasswordFileStore;
 
 namespace Tests
 {
@@ -25,6 +27,41 @@ namespace Tests
 
                 Assert.Equal(0, Env.Run(Path.Combine(work, setup), "/S /uninstall /TEST:" + target, work));
                 Assert.False(Directory.Exists(target));
+            }
+            finally
+            {
+                Directory.Delete(work, true);
+            }
+        }
+
+        [Theory]
+        [InlineData("003_LockYourTimeSetup", "LockYourTimeParentSetup.exe", "lockyourtimeparent")]
+        [InlineData("004_LockYourTimeSetup", "LockYourTimeSetup.exe", "lockyourtime")]
+        public void A_real_install_is_uninstalled_from_its_folder_only_when_the_parent_edition_allows_it(string part, string setup, string key)
+        {
+            Env.Reset();
+            string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string target = Path.Combine(work, "LockYourTime");
+            string uninstallKey = "/etc/mono/registry/LocalMachine/software/microsoft/windows/currentversion/uninstall/" + key;
+            Directory.CreateDirectory(work);
+            File.Copy(Path.Combine(Env.Root, part, "src", "bin", "Debug", "net48", setup), Path.Combine(work, setup));
+            try
+            {
+                Assert.Equal(0, Env.Run(Path.Combine(work, setup), "/S", work));
+                Assert.True(File.Exists(Path.Combine(target, "FocusLock_Password.exe")));
+                Assert.True(Directory.Exists(uninstallKey));
+
+                // 保护标记在、密码记录没了：家长版的校验拒绝，什么都不删。
+                Directory.CreateDirectory(PasswordFileStore.DataDir);
+                File.WriteAllText(Path.Combine(PasswordFileStore.DataDir, "protected.marker"), "");
+                Assert.Equal(1, Env.Run(Path.Combine(work, setup), "/S /uninstall", work));
+                Assert.True(File.Exists(Path.Combine(target, "FocusLock_Password.exe")));
+                Assert.True(Directory.Exists(uninstallKey));
+
+                Env.Reset();
+                Assert.Equal(0, Env.Run(Path.Combine(work, setup), "/S /uninstall", work));
+                Assert.False(Directory.Exists(target));
+                Assert.False(Directory.Exists(uninstallKey));
             }
             finally
             {

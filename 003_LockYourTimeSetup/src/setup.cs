@@ -43,7 +43,7 @@ namespace LockYourTimeSetup
 
             _sourceDir = Path.GetDirectoryName(Application.ExecutablePath);
             _targetDir = string.IsNullOrEmpty(_testDir)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "LockYourTime")
+                ? Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "LockYourTime"))
                 : Path.GetFullPath(_testDir);
 
             // 测试模式不需要管理员（只动指定目录）；正式安装需要

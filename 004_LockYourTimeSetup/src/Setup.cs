@@ -61,7 +61,7 @@ namespace LockYourTimeSetup
 
             _sourceDir = Path.GetDirectoryName(Application.ExecutablePath);
             _targetDir = string.IsNullOrEmpty(_testDir)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), AppId)
+                ? Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), AppId))
                 : Path.GetFullPath(_testDir);
 
             // Test mode skips elevation. That is also why the relaunch never has to forward
