@@ -1,6 +1,8 @@
 extern alias parent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using Xunit;
 using PasswordFileStore = parent::LockYourTime.PasswordFileStore;
 
@@ -50,16 +52,27 @@ namespace Tests
                 Assert.Equal(0, Env.Run(Path.Combine(work, setup), "/S", work));
                 Assert.True(File.Exists(Path.Combine(target, "FocusLock_Password.exe")));
                 Assert.True(Directory.Exists(uninstallKey));
+                // 下载的安装包删掉以后，登记的卸载程序照样能用。
+                File.Delete(Path.Combine(work, setup));
+                string uninstaller;
+                using (var uninstall = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + key))
+                    uninstaller = ((string)uninstall.GetValue("UninstallString")).Split('"')[1];
 
-                // 保护标记在、密码记录没了：家长版的校验拒绝，什么都不删。
+                // 保护标记在、密码记录没了：家长版的校验拒绝，什么都不删，正在锁屏的程序（同名进程）也不结束。
                 Directory.CreateDirectory(PasswordFileStore.DataDir);
                 File.WriteAllText(Path.Combine(PasswordFileStore.DataDir, "protected.marker"), "");
-                Assert.Equal(1, Env.Run(Path.Combine(work, setup), "/S /uninstall", work));
+                File.Copy("/bin/sleep", Path.Combine(work, "FocusLock_Password"));
+                using (var locking = Process.Start(new ProcessStartInfo(Path.Combine(work, "FocusLock_Password"), "60") { UseShellExecute = false }))
+                {
+                    Assert.Equal(1, Env.Run(uninstaller, "/S /uninstall", work));
+                    Assert.False(locking.HasExited);
+                    locking.Kill();
+                }
                 Assert.True(File.Exists(Path.Combine(target, "FocusLock_Password.exe")));
                 Assert.True(Directory.Exists(uninstallKey));
 
                 Env.Reset();
-                Assert.Equal(0, Env.Run(Path.Combine(work, setup), "/S /uninstall", work));
+                Assert.Equal(0, Env.Run(uninstaller, "/S /uninstall", work));
                 Assert.False(Directory.Exists(target));
                 Assert.False(Directory.Exists(uninstallKey));
             }

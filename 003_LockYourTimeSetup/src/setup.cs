@@ -28,6 +28,8 @@ namespace LockYourTimeSetup
         private static string _sourceDir;
         private static string _targetDir;
         private static string _embeddedDir;
+        // /SID:<sid>：提权前用户的 SID，卸载时恢复这个用户（HKEY_USERS\<sid>）的设置
+        private static string _userSid;
 
         private static int Main(string[] args)
         {
@@ -39,6 +41,8 @@ namespace LockYourTimeSetup
                 else if (arg.Equals("/uninstall", StringComparison.OrdinalIgnoreCase)) uninstall = true;
                 else if (arg.StartsWith("/TEST:", StringComparison.OrdinalIgnoreCase))
                     _testDir = arg.Substring("/TEST:".Length).Trim().Trim('"');
+                else if (arg.StartsWith("/SID:", StringComparison.OrdinalIgnoreCase))
+                    _userSid = arg.Substring("/SID:".Length);
             }
 
             _sourceDir = Path.GetDirectoryName(Application.ExecutablePath);
@@ -61,6 +65,11 @@ namespace LockYourTimeSetup
             {
                 Fail("操作失败：" + ex.Message + Environment.NewLine + ex);
                 return 1;
+            }
+            finally
+            {
+                // 释放出来的载荷用完即删
+                if (_embeddedDir != null) try { Directory.Delete(_embeddedDir, true); } catch { }
             }
         }
 
@@ -108,6 +117,11 @@ namespace LockYourTimeSetup
             // 测试模式不注册卸载信息、不建桌面和开始菜单快捷方式
             if (string.IsNullOrEmpty(_testDir))
             {
+                // 卸载程序复制进安装目录，安装包被删除或移动后仍能卸载
+                string uninstaller = Path.Combine(_targetDir, "uninstall.exe");
+                File.Copy(Application.ExecutablePath, uninstaller, true);
+                installed.Add(uninstaller);
+
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 string desktopLnk = Path.Combine(desktop, "Lock Your Computer 家长版.lnk");
                 CreateShortcut(desktopLnk, cmdLock, "家长管控版", "");
@@ -119,7 +133,8 @@ namespace LockYourTimeSetup
                 string lock2Lnk = Path.Combine(startMenu, "家长管控版.lnk");
                 string uninstLnk = Path.Combine(startMenu, "卸载 " + AppName + ".lnk");
                 CreateShortcut(lock1Lnk, cmdLock, "家长管控版", "");
-                CreateShortcut(uninstLnk, Application.ExecutablePath, "卸载 " + AppName, "/uninstall");
+                CreateShortcut(lock2Lnk, cmdLock, "密码解锁版", "");
+                CreateShortcut(uninstLnk, uninstaller, "卸载 " + AppName, "/uninstall");
                 installed.Add(lock1Lnk);
                 installed.Add(lock2Lnk);
                 installed.Add(uninstLnk);
@@ -132,8 +147,8 @@ namespace LockYourTimeSetup
                     rk.SetValue("Publisher", Publisher);
                     rk.SetValue("InstallLocation", _targetDir);
                     rk.SetValue("DisplayIcon", icon);
-                    rk.SetValue("UninstallString", "\"" + Application.ExecutablePath + "\" /uninstall");
-                    rk.SetValue("QuietUninstallString", "\"" + Application.ExecutablePath + "\" /uninstall /S");
+                    rk.SetValue("UninstallString", "\"" + uninstaller + "\" /uninstall");
+                    rk.SetValue("QuietUninstallString", "\"" + uninstaller + "\" /uninstall /S");
                     rk.SetValue("NoModify", 1, RegistryValueKind.DWord);
                     rk.SetValue("NoRepair", 1, RegistryValueKind.DWord);
                     rk.SetValue("EstimatedSize", EstimateSizeKb(), RegistryValueKind.DWord);
@@ -175,8 +190,6 @@ namespace LockYourTimeSetup
                     return 2;
             }
 
-            StopRunningApp();
-
             // 锁屏程序提供卸载前的密码校验（/verify-uninstall）。
             // 卸载前必须重新输入家长密码。
             // 测试模式（/TEST:，只在临时目录跑）不强制：方便脚本批量回归测试。
@@ -191,6 +204,9 @@ namespace LockYourTimeSetup
                 Log("卸载被拒绝：家长密码校验未通过");
                 return 1;
             }
+
+            // 校验通过后才结束正在运行的锁屏程序
+            StopRunningApp();
 
             if (string.IsNullOrEmpty(_testDir)) RestoreSystemSettings();
 
@@ -277,12 +293,14 @@ namespace LockYourTimeSetup
         /// <summary>恢复程序运行期修改过的系统设置。</summary>
         private static void RestoreSystemSettings()
         {
-            TrySetValue(Registry.CurrentUser, RunKey, AppId, null);                                                        // 开机自启动
-            TrySetValue(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowTaskViewButton", 1);
-            TrySetValue(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad", "ThreeFingerSlideEnabled", 1);
-            TrySetValue(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad", "ThreeFingerTapEnabled", 1);
-            TrySetValue(Registry.CurrentUser, @"Software\Synaptics\SynTP\TouchPadPS2", "3FingerGesture", 1);
-            TrySetValue(Registry.CurrentUser, @"Software\ElanTech\SmartPad", "ThreeFingerGesture", 1);
+            // 提权时可能输入了别的管理员账号，HKCU 就不是这个用户的：有 /SID: 就写回原用户
+            RegistryKey user = string.IsNullOrEmpty(_userSid) ? Registry.CurrentUser : Registry.Users.OpenSubKey(_userSid);
+            TrySetValue(user, RunKey, AppId, null);                                                        // 开机自启动
+            TrySetValue(user, @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowTaskViewButton", 1);
+            TrySetValue(user, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad", "ThreeFingerSlideEnabled", 1);
+            TrySetValue(user, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad", "ThreeFingerTapEnabled", 1);
+            TrySetValue(user, @"Software\Synaptics\SynTP\TouchPadPS2", "3FingerGesture", 1);
+            TrySetValue(user, @"Software\ElanTech\SmartPad", "ThreeFingerGesture", 1);
         }
 
         private static void TrySetValue(RegistryKey root, string path, string name, object value)
@@ -324,6 +342,7 @@ namespace LockYourTimeSetup
                 using (Stream inStream = res)
                 using (FileStream fs = File.Create(fp)) inStream.CopyTo(fs);
             }
+            else res.Dispose();
             return fp;
         }
 
@@ -440,7 +459,8 @@ namespace LockYourTimeSetup
             psi.UseShellExecute = true;
             psi.FileName = Application.ExecutablePath;
             psi.Verb = "runas";
-            psi.Arguments = uninstall ? "/uninstall" + (_silent ? " /S" : "") : "/S";
+            // 提权后的副本只在本次带了 /S 时静默；带上本用户的 SID，恢复设置时不会写到别的账号
+            psi.Arguments = (uninstall ? "/uninstall " : "") + (_silent ? "/S " : "") + "/SID:" + WindowsIdentity.GetCurrent().User.Value;
             try { Process.Start(psi); }
             catch
             {

@@ -38,6 +38,9 @@ namespace LockYourTimeSetup
         private static string _targetDir;
         // 嵌入程序集里的载荷解压目录
         private static string _embeddedDir;
+        // /SID:<sid> — 提权前用户的 SID。提权时输入别的管理员账号，HKCU 就是那个账号的，
+        // 卸载要恢复的是这个用户（HKEY_USERS\<sid>）的设置。
+        private static string _userSid;
 
         [STAThread]
         private static int Main(string[] args)
@@ -57,6 +60,7 @@ namespace LockYourTimeSetup
                     // path is resolved against the current directory below.
                     _testDir = arg.Substring("/TEST:".Length).Trim().Trim('"');
                 }
+                if (arg.StartsWith("/SID:", StringComparison.OrdinalIgnoreCase)) _userSid = arg.Substring("/SID:".Length);
             }
 
             _sourceDir = Path.GetDirectoryName(Application.ExecutablePath);
@@ -82,6 +86,14 @@ namespace LockYourTimeSetup
             {
                 Fail("操作失败：" + ex.Message + Environment.NewLine + ex);
                 return 1;
+            }
+            finally
+            {
+                // 解压出来的载荷用完即删。
+                if (_embeddedDir != null)
+                {
+                    try { Directory.Delete(_embeddedDir, true); } catch { }
+                }
             }
         }
 
@@ -164,6 +176,11 @@ namespace LockYourTimeSetup
             // 测试安装（/TEST:）一律不动用户的快捷方式与注册表。
             if (string.IsNullOrEmpty(_testDir))
             {
+                // 卸载程序复制到安装目录：安装包被删除或移动后，卸载信息和卸载快捷方式仍然有效。
+                var uninstaller = Path.Combine(_targetDir, "uninstall.exe");
+                File.Copy(Application.ExecutablePath, uninstaller, true);
+                copied.Add(uninstaller);
+
                 // 5) 桌面快捷方式（默认启动免费版）
                 var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 var desktopLnk = Path.Combine(desktop, "Lock Your Computer.lnk");
@@ -180,7 +197,7 @@ namespace LockYourTimeSetup
                 var menuUninstall = Path.Combine(startMenuDir, "卸载 " + AppName + ".lnk");
                 CreateShortcut(menuFirst, exeFirst, "免费版", "");
                 CreateShortcut(menuPassword, exePassword, "密码解锁版", "");
-                CreateShortcut(menuUninstall, Application.ExecutablePath, "卸载 " + AppName, "/uninstall");
+                CreateShortcut(menuUninstall, uninstaller, "卸载 " + AppName, "/uninstall");
                 copied.Add(menuFirst);
                 copied.Add(menuPassword);
                 copied.Add(menuUninstall);
@@ -193,8 +210,8 @@ namespace LockYourTimeSetup
                     key.SetValue("Publisher", Publisher);
                     key.SetValue("InstallLocation", _targetDir);
                     key.SetValue("DisplayIcon", exeFirst);
-                    key.SetValue("UninstallString", "\"" + Application.ExecutablePath + "\" /uninstall");
-                    key.SetValue("QuietUninstallString", "\"" + Application.ExecutablePath + "\" /uninstall /S");
+                    key.SetValue("UninstallString", "\"" + uninstaller + "\" /uninstall");
+                    key.SetValue("QuietUninstallString", "\"" + uninstaller + "\" /uninstall /S");
                     // NoModify and NoRepair set to DWORD 1 hide those buttons in the Windows
                     // uninstall list.
                     key.SetValue("NoModify", 1, RegistryValueKind.DWord);
@@ -244,9 +261,6 @@ namespace LockYourTimeSetup
                 }
             }
 
-            // Both programs are ended before their files are deleted.
-            StopRunningApp();
-
             // 卸载也要先过家长密码校验，否则"恢复任务栏/手势/开机启动"这个操作本身
             // 就能绕过家长版的时间锁。
             if (!VerifyParentPassword())
@@ -261,6 +275,10 @@ namespace LockYourTimeSetup
                 // retried.
                 return 1;
             }
+
+            // Both programs are ended only after the password check, before their files are
+            // deleted.
+            StopRunningApp();
 
             // 恢复改动过的系统设置（损坏/手动清理过 manifest 也尽量做到）
             if (string.IsNullOrEmpty(_testDir))
@@ -383,21 +401,24 @@ namespace LockYourTimeSetup
 
         private static void RestoreSystemSettings()
         {
+            // 提权前的用户（/SID:）有就恢复他的设置，否则是当前账号的。
+            var user = string.IsNullOrEmpty(_userSid) ? Registry.CurrentUser : Registry.Users.OpenSubKey(_userSid);
+
             // 开机自启动
-            TrySetValue(Registry.CurrentUser, RunKey, AppId, null);
+            TrySetValue(user, RunKey, AppId, null);
 
             // 任务栏视图按钮
-            TrySetValue(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
+            TrySetValue(user, @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
                 "ShowTaskViewButton", 1);
 
             // 三指手势（系统精确式触摸板、Synaptics、Elan）
-            TrySetValue(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad",
+            TrySetValue(user, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad",
                 "ThreeFingerSlideEnabled", 1);
-            TrySetValue(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad",
+            TrySetValue(user, @"Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad",
                 "ThreeFingerTapEnabled", 1);
-            TrySetValue(Registry.CurrentUser, @"Software\Synaptics\SynTP\TouchPadPS2",
+            TrySetValue(user, @"Software\Synaptics\SynTP\TouchPadPS2",
                 "3FingerGesture", 1);
-            TrySetValue(Registry.CurrentUser, @"Software\ElanTech\SmartPad",
+            TrySetValue(user, @"Software\ElanTech\SmartPad",
                 "ThreeFingerGesture", 1);
         }
 
@@ -575,8 +596,9 @@ namespace LockYourTimeSetup
                 FileName = Application.ExecutablePath,
                 Verb = "runas"
             };
-            // The elevated copy always gets /S, so it shows no confirmation dialogs.
-            psi.Arguments = uninstall ? "/S /uninstall" : "/S";
+            // The elevated copy gets /S only when this one was given it, and this user's SID so it
+            // restores this user's settings even when another administrator's account elevates.
+            psi.Arguments = (_silent ? "/S " : "") + (uninstall ? "/uninstall " : "") + "/SID:" + WindowsIdentity.GetCurrent().User.Value;
             try
             {
                 Process.Start(psi);
