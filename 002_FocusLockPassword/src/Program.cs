@@ -162,7 +162,7 @@ namespace FocusLockPassword
             // the elevated copy reaches the mutex.
             if (!IsAdministrator())
             {
-                RestartAsAdministrator();
+                RestartAsAdministrator(args);
                 return;
             }
 
@@ -271,7 +271,7 @@ namespace FocusLockPassword
             return principal.IsInRole(WindowsBuiltInRole.Administrator);
         }
 
-        private static void RestartAsAdministrator()
+        private static void RestartAsAdministrator(string[] args)
         {
             var startInfo = new System.Diagnostics.ProcessStartInfo();
             // The "runas" verb only takes effect through the shell. Declining the UAC prompt makes
@@ -280,6 +280,8 @@ namespace FocusLockPassword
             startInfo.WorkingDirectory = Environment.CurrentDirectory;
             startInfo.FileName = Application.ExecutablePath;
             startInfo.Verb = "runas";
+            // 原来的参数逐个加引号转交给提权后的副本
+            startInfo.Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
 
             try
             {

@@ -203,11 +203,13 @@ namespace FocusLockPassword
         /// 测试计时器声音（持续10秒，可中断）
         /// </summary>
         private bool _stopPreview = false;
+        private int _previewId; // 每次试听加一，旧的循环看到不是自己的编号就退出
 
         public void TestTimerSound()
         {
             if (_isMuted || _volume == 0) return;
             _stopPreview = false;
+            int previewId = ++_previewId;
 
             // This runs on a pool thread so the caller is not blocked. The loop counts interval
             // time, not wall time: at 1000 ms it plays 10 ticks, at 5000 ms it plays 2. The stop
@@ -219,7 +221,7 @@ namespace FocusLockPassword
                 {
                     int elapsed = 0;
                     int totalMs = 10000;
-                    while (elapsed < totalMs && !_stopPreview)
+                    while (elapsed < totalMs && !_stopPreview && previewId == _previewId)
                     {
                         PlayTickSound();
                         System.Threading.Thread.Sleep(_tickInterval);

@@ -59,7 +59,7 @@ namespace FocusLock
             {
                 // The non-elevated copy exits here, before taking the mutex, so the elevated copy
                 // does not see it as a second instance.
-                RestartAsAdministrator();
+                RestartAsAdministrator(args);
                 return;
             }
 
@@ -180,7 +180,7 @@ namespace FocusLock
         /// <summary>
         /// 以管理员权限重新启动程序
         /// </summary>
-        private static void RestartAsAdministrator()
+        private static void RestartAsAdministrator(string[] args)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo();
             // The runas verb takes effect only through the shell, which needs UseShellExecute.
@@ -188,6 +188,8 @@ namespace FocusLock
             startInfo.WorkingDirectory = Environment.CurrentDirectory;
             startInfo.FileName = Application.ExecutablePath;
             startInfo.Verb = "runas"; // 请求管理员权限
+            // 原来的参数逐个加引号转交给提权后的副本
+            startInfo.Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
 
             try
             {

@@ -17,6 +17,7 @@ namespace FocusLock
         private int _tickInterval = 1000; // 滴答声间隔（毫秒）
         private bool _isPlaying = false;
         private bool _stopPreview = false; // 控制循环预览
+        private int _previewId; // 每次试听加一，旧的循环看到不是自己的编号就退出
 
         /// <summary>
         /// 音量 (0-100)
@@ -217,6 +218,7 @@ namespace FocusLock
             // Reset at the start, so a StopPreview call made before this one does not cancel the
             // new preview.
             _stopPreview = false;
+            int previewId = ++_previewId;
             
             // Runs on a pool thread so the ten-second loop does not block the UI.
             ThreadPool.QueueUserWorkItem(state =>
@@ -226,7 +228,7 @@ namespace FocusLock
                     int elapsed = 0;
                     int duration = 10000; // 10秒
                     
-                    while (elapsed < duration && !_stopPreview)
+                    while (elapsed < duration && !_stopPreview && previewId == _previewId)
                     {
                         PlayTickSound();
                         // The interval is read on each pass, so changing TickInterval mid-preview

@@ -694,8 +694,8 @@ namespace FocusLock
                 {
                     try
                     {
-                        // 生成文件名
-                        string filename = "Preset_" + downloaded.ToString("D2") + ".jpg";
+                        // 生成文件名（按网址的序号，已有的文件不挡住后面的网址）
+                        string filename = "Preset_" + Array.IndexOf(_presetImageUrls, url).ToString("D2") + ".jpg";
                         string destPath = Path.Combine(_wallpaperFolder, filename);
                         
                         // 如果已存在则不下载
@@ -816,14 +816,14 @@ namespace FocusLock
                 int downloaded = 0;
                 int totalUrls = _presetImageUrls.Length;
                 
-                // The loop stops after count new entries or at the end of the URL list. A failed
-                // download leaves downloaded unchanged, so the next URL is tried under the same
-                // file name.
+                // The loop stops after count new entries or at the end of the URL list. Each URL
+                // has its own file name by its index; a failed download leaves downloaded
+                // unchanged.
                 for (int i = 0; i < totalUrls && downloaded < count; i++)
                 {
                     try
                     {
-                        string filename = "Preset_" + downloaded.ToString("D2") + ".jpg";
+                        string filename = "Preset_" + i.ToString("D2") + ".jpg";
                         string destPath = Path.Combine(_wallpaperFolder, filename);
                         
                         if (!File.Exists(destPath))
