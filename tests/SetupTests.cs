@@ -11,14 +11,14 @@ namespace Tests
     public class SetupTests
     {
         [Theory]
-        [InlineData("003_LockYourTimeSetup", "LockYourTimeParentSetup.exe", new[] { "FocusLock_Password.exe", "README.md" })]
-        [InlineData("004_LockYourTimeSetup", "LockYourTimeSetup.exe", new[] { "FocusLock.exe", "FocusLock_Password.exe", "README.md" })]
+        [InlineData("LockYourTimeParentSetup", "LockYourTimeParentSetup.exe", new[] { "FocusLock_Password.exe", "README.md" })]
+        [InlineData("LockYourTimeSetup", "LockYourTimeSetup.exe", new[] { "FocusLock.exe", "FocusLock_Password.exe", "README.md" })]
         public void A_setup_alone_in_an_empty_folder_installs_its_embedded_payload_and_uninstalls_it(string part, string setup, string[] payload)
         {
             string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             string target = Path.Combine(work, "installed");
             Directory.CreateDirectory(work);
-            File.Copy(Path.Combine(Env.Root, part, "src", "bin", "Debug", "net48", setup), Path.Combine(work, setup));
+            File.Copy(Path.Combine(Env.Root, part, "bin", "Debug", "net48", setup), Path.Combine(work, setup));
             try
             {
                 Assert.Equal(0, Env.Run(Path.Combine(work, setup), "/S /TEST:" + target, work));
@@ -37,8 +37,8 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("003_LockYourTimeSetup", "LockYourTimeParentSetup.exe", "lockyourtimeparent")]
-        [InlineData("004_LockYourTimeSetup", "LockYourTimeSetup.exe", "lockyourtime")]
+        [InlineData("LockYourTimeParentSetup", "LockYourTimeParentSetup.exe", "lockyourtimeparent")]
+        [InlineData("LockYourTimeSetup", "LockYourTimeSetup.exe", "lockyourtime")]
         public void A_real_install_is_uninstalled_from_its_folder_only_when_the_parent_edition_allows_it(string part, string setup, string key)
         {
             Env.Reset();
@@ -46,7 +46,7 @@ namespace Tests
             string target = Path.Combine(work, "LockYourTime");
             string uninstallKey = "/etc/mono/registry/LocalMachine/software/microsoft/windows/currentversion/uninstall/" + key;
             Directory.CreateDirectory(work);
-            File.Copy(Path.Combine(Env.Root, part, "src", "bin", "Debug", "net48", setup), Path.Combine(work, setup));
+            File.Copy(Path.Combine(Env.Root, part, "bin", "Debug", "net48", setup), Path.Combine(work, setup));
             try
             {
                 Assert.Equal(0, Env.Run(Path.Combine(work, setup), "/S", work));
@@ -85,8 +85,8 @@ namespace Tests
         private static string Built(string name)
         {
             if (name == "README.md") return Path.Combine(Env.Root, name);
-            string part = name == "FocusLock.exe" ? "001_FocusLock" : "002_FocusLockPassword";
-            return Path.Combine(Env.Root, part, "src", "bin", "Debug", "net48", name);
+            string part = name == "FocusLock.exe" ? "FocusLock" : "FocusLockPassword";
+            return Path.Combine(Env.Root, part, "bin", "Debug", "net48", name);
         }
     }
 }
