@@ -112,8 +112,7 @@ namespace LockYourTimeSetup
                 Log("已安装 " + dst);
             }
 
-            string cmdLock = Path.Combine(_targetDir, "FocusLock_Password.exe");
-            string icon = cmdLock;
+            string exePassword = Path.Combine(_targetDir, "FocusLock_Password.exe");
             // 测试模式不注册卸载信息、不建桌面和开始菜单快捷方式
             if (string.IsNullOrEmpty(_testDir))
             {
@@ -124,7 +123,7 @@ namespace LockYourTimeSetup
 
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 string desktopLnk = Path.Combine(desktop, "Lock Your Computer 家长版.lnk");
-                CreateShortcut(desktopLnk, cmdLock, "家长管控版", "");
+                CreateShortcut(desktopLnk, exePassword, "家长管控版", "");
                 installed.Add(desktopLnk);
 
                 string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), AppName);
@@ -132,8 +131,8 @@ namespace LockYourTimeSetup
                 string lock1Lnk = Path.Combine(startMenu, "Lock Your Computer.lnk");
                 string lock2Lnk = Path.Combine(startMenu, "家长管控版.lnk");
                 string uninstLnk = Path.Combine(startMenu, "卸载 " + AppName + ".lnk");
-                CreateShortcut(lock1Lnk, cmdLock, "家长管控版", "");
-                CreateShortcut(lock2Lnk, cmdLock, "密码解锁版", "");
+                CreateShortcut(lock1Lnk, exePassword, "家长管控版", "");
+                CreateShortcut(lock2Lnk, exePassword, "密码解锁版", "");
                 CreateShortcut(uninstLnk, uninstaller, "卸载 " + AppName, "/uninstall");
                 installed.Add(lock1Lnk);
                 installed.Add(lock2Lnk);
@@ -146,7 +145,7 @@ namespace LockYourTimeSetup
                     rk.SetValue("DisplayVersion", Version);
                     rk.SetValue("Publisher", Publisher);
                     rk.SetValue("InstallLocation", _targetDir);
-                    rk.SetValue("DisplayIcon", icon);
+                    rk.SetValue("DisplayIcon", exePassword);
                     rk.SetValue("UninstallString", "\"" + uninstaller + "\" /uninstall");
                     rk.SetValue("QuietUninstallString", "\"" + uninstaller + "\" /uninstall /S");
                     rk.SetValue("NoModify", 1, RegistryValueKind.DWord);
@@ -159,7 +158,7 @@ namespace LockYourTimeSetup
             else
             {
                 string testLnk = Path.Combine(_targetDir, "Lock Your Computer.lnk");
-                CreateShortcut(testLnk, cmdLock, "测试快捷方式", "");
+                CreateShortcut(testLnk, exePassword, "测试快捷方式", "");
                 Log("测试模式：快捷方式写入目标目录");
             }
 
@@ -210,24 +209,24 @@ namespace LockYourTimeSetup
 
             if (string.IsNullOrEmpty(_testDir)) RestoreSystemSettings();
 
-            foreach (string log in ReadManifest())
+            foreach (string file in ReadManifest())
             {
                 try
                 {
-                    if (File.Exists(log))
+                    if (File.Exists(file))
                     {
-                        File.Delete(log);
-                        Log("已删除 " + log);
+                        File.Delete(file);
+                        Log("已删除 " + file);
                     }
                 }
-                catch (Exception ex) { Log("删除失败 " + log + "：" + ex.Message); }
+                catch (Exception ex) { Log("删除失败 " + file + "：" + ex.Message); }
             }
 
             if (Directory.Exists(_targetDir))
             {
                 foreach (string f in Payload)
                     TryDelete(Path.Combine(_targetDir, f));
-                TryDelete(Path.Combine(_targetDir, "install.manifest"));
+                TryDelete(ManifestPath);
                 TryDelete(Path.Combine(_targetDir, "Lock Your Computer.lnk"));
                 try
                 {
@@ -336,14 +335,14 @@ namespace LockYourTimeSetup
                 _embeddedDir = Path.Combine(Path.GetTempPath(), "LockYourTime-setup-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(_embeddedDir);
             }
-            string fp = Path.Combine(_embeddedDir, fileName);
-            if (!File.Exists(fp))
+            string extracted = Path.Combine(_embeddedDir, fileName);
+            if (!File.Exists(extracted))
             {
                 using (Stream inStream = res)
-                using (FileStream fs = File.Create(fp)) inStream.CopyTo(fs);
+                using (FileStream fs = File.Create(extracted)) inStream.CopyTo(fs);
             }
             else res.Dispose();
-            return fp;
+            return extracted;
         }
 
         // ============ 清单 ============
@@ -404,16 +403,16 @@ namespace LockYourTimeSetup
         {
             try
             {
-                Type t = Type.GetTypeFromProgID("WScript.Shell");
-                object shell = Activator.CreateInstance(t);
-                object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
-                Type st = sc.GetType();
-                SetProp(st, sc, "TargetPath", target);
-                SetProp(st, sc, "WorkingDirectory", Path.GetDirectoryName(target));
-                SetProp(st, sc, "Description", description);
-                SetProp(st, sc, "IconLocation", target + ",0");
-                if (!string.IsNullOrEmpty(arguments)) SetProp(st, sc, "Arguments", arguments);
-                st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
+                Type wshType = Type.GetTypeFromProgID("WScript.Shell");
+                object shell = Activator.CreateInstance(wshType);
+                object shortcut = wshType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
+                Type shortcutType = shortcut.GetType();
+                SetProp(shortcutType, shortcut, "TargetPath", target);
+                SetProp(shortcutType, shortcut, "WorkingDirectory", Path.GetDirectoryName(target));
+                SetProp(shortcutType, shortcut, "Description", description);
+                SetProp(shortcutType, shortcut, "IconLocation", target + ",0");
+                if (!string.IsNullOrEmpty(arguments)) SetProp(shortcutType, shortcut, "Arguments", arguments);
+                shortcutType.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
             }
             catch (Exception ex)
             {

@@ -21,7 +21,7 @@ namespace LockYourTimeSetup
         private const string AppId = "LockYourTime";
         private const string Publisher = "Lock Your Time";
         private const string Version = "1.1.0";
-        private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LockYourTime";
+        private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + AppId;
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         private static readonly string[] Payload =
@@ -170,7 +170,7 @@ namespace LockYourTimeSetup
                 Log("已安装 " + dest);
             }
 
-            var exeFirst = Path.Combine(_targetDir, "FocusLock.exe");
+            var exeFree = Path.Combine(_targetDir, "FocusLock.exe");
             var exePassword = Path.Combine(_targetDir, "FocusLock_Password.exe");
 
             // 测试安装（/TEST:）一律不动用户的快捷方式与注册表。
@@ -184,7 +184,7 @@ namespace LockYourTimeSetup
                 // 5) 桌面快捷方式（默认启动免费版）
                 var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 var desktopLnk = Path.Combine(desktop, "Lock Your Computer.lnk");
-                CreateShortcut(desktopLnk, exeFirst, "锁定电脑，保持专注", "");
+                CreateShortcut(desktopLnk, exeFree, "锁定电脑，保持专注", "");
                 // Shortcut paths go into the manifest even when creating them failed, because
                 // CreateShortcut only logs its errors.
                 copied.Add(desktopLnk);
@@ -192,13 +192,13 @@ namespace LockYourTimeSetup
                 // 6) 开始菜单
                 var startMenuDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), AppName);
                 if (!Directory.Exists(startMenuDir)) Directory.CreateDirectory(startMenuDir);
-                var menuFirst = Path.Combine(startMenuDir, "Lock Your Computer.lnk");
+                var menuFree = Path.Combine(startMenuDir, "Lock Your Computer.lnk");
                 var menuPassword = Path.Combine(startMenuDir, "家长管控版.lnk");
                 var menuUninstall = Path.Combine(startMenuDir, "卸载 " + AppName + ".lnk");
-                CreateShortcut(menuFirst, exeFirst, "免费版", "");
+                CreateShortcut(menuFree, exeFree, "免费版", "");
                 CreateShortcut(menuPassword, exePassword, "密码解锁版", "");
                 CreateShortcut(menuUninstall, uninstaller, "卸载 " + AppName, "/uninstall");
-                copied.Add(menuFirst);
+                copied.Add(menuFree);
                 copied.Add(menuPassword);
                 copied.Add(menuUninstall);
 
@@ -209,7 +209,7 @@ namespace LockYourTimeSetup
                     key.SetValue("DisplayVersion", Version);
                     key.SetValue("Publisher", Publisher);
                     key.SetValue("InstallLocation", _targetDir);
-                    key.SetValue("DisplayIcon", exeFirst);
+                    key.SetValue("DisplayIcon", exeFree);
                     key.SetValue("UninstallString", "\"" + uninstaller + "\" /uninstall");
                     key.SetValue("QuietUninstallString", "\"" + uninstaller + "\" /uninstall /S");
                     // NoModify and NoRepair set to DWORD 1 hide those buttons in the Windows
@@ -227,7 +227,7 @@ namespace LockYourTimeSetup
                 var probe = Path.Combine(_targetDir, "Lock Your Computer.lnk");
                 // The probe shortcut is not added to the manifest. Uninstall deletes it by its
                 // fixed name instead.
-                CreateShortcut(probe, exeFirst, "测试快捷方式", "");
+                CreateShortcut(probe, exeFree, "测试快捷方式", "");
                 Log("测试模式：快捷方式写入目标目录");
             }
 
@@ -310,7 +310,7 @@ namespace LockYourTimeSetup
                 // These fixed names are deleted again, so the directory still gets cleaned when
                 // the manifest is missing or damaged.
                 foreach (var name in Payload) TryDelete(Path.Combine(_targetDir, name));
-                TryDelete(Path.Combine(_targetDir, "install.manifest"));
+                TryDelete(ManifestPath);
                 TryDelete(Path.Combine(_targetDir, "Lock Your Computer.lnk"));
                 try
                 {
