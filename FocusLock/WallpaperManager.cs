@@ -543,25 +543,25 @@ namespace FocusLock
         public void AddUserImage(string sourcePath)
         {
             string filename = Path.GetFileName(sourcePath);
-            string token = Path.Combine(_userImagesFolder, filename);
+            string destPath = Path.Combine(_userImagesFolder, filename);
             
             int counter = 1;
             string nameWithoutExt = Path.GetFileNameWithoutExtension(filename);
             string ext = Path.GetExtension(filename);
             
             // If photo.jpg is taken, photo_1.jpg is tried, then photo_2.jpg and so on.
-            while (File.Exists(token))
+            while (File.Exists(destPath))
             {
-                token = Path.Combine(_userImagesFolder, nameWithoutExt + "_" + counter + ext);
+                destPath = Path.Combine(_userImagesFolder, nameWithoutExt + "_" + counter + ext);
                 counter++;
             }
             
             // A failed copy throws to the caller. The list is only updated after the copy
             // succeeds.
-            File.Copy(sourcePath, token);
+            File.Copy(sourcePath, destPath);
             // The image is added whatever its size or extension. LoadImages only picks up .jpg,
             // .png and .bmp files over 10 KB, so other files drop out on the next reload.
-            _images.Add(new WallpaperImage(Path.GetFileNameWithoutExtension(token), token, "User"));
+            _images.Add(new WallpaperImage(Path.GetFileNameWithoutExtension(destPath), destPath, "User"));
         }
 
         public void RemoveImage(WallpaperImage image)
@@ -762,12 +762,11 @@ namespace FocusLock
                 return;
             }
             
-            int targetCount = minCount;
             int startCount = _images.Count;
             
             // 1. 首先复制Windows聚焦图片（无需网络）
             CopyWindowsSpotlightImages();
-            ReportProgress(progressCallback, startCount, _images.Count, targetCount);
+            ReportProgress(progressCallback, startCount, _images.Count, minCount);
             
             // 2. 如果还不够，下载Bing每日图片
             if (_images.Count < minCount)
@@ -775,7 +774,7 @@ namespace FocusLock
                 // Bing requests are capped at 8: minCount 50 with 45 images asks for 5.
                 int needBing = Math.Min(8, minCount - _images.Count);
                 DownloadBingWallpapers(needBing);
-                ReportProgress(progressCallback, startCount, _images.Count, targetCount);
+                ReportProgress(progressCallback, startCount, _images.Count, minCount);
             }
             
             // 3. 如果还不够，下载预设风景图片
@@ -784,7 +783,7 @@ namespace FocusLock
                 int need = minCount - _images.Count;
                 // Capped at the number of preset URLs.
                 int toDownload = Math.Min(need, _presetImageUrls.Length);
-                DownloadPresetImagesWithProgress(toDownload, progressCallback, startCount, targetCount);
+                DownloadPresetImagesWithProgress(toDownload, progressCallback, startCount, minCount);
             }
             
             if (progressCallback != null)
